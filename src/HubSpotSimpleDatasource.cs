@@ -65,7 +65,7 @@ namespace BravaLor.Datasources.HubSpot.RUS2015
             // one instance fires this handler more than once.
             base.OnEndpointProgressInfo += HubSpotSimpleDatasource_OnEndpointProgressInfo;
 
-            return JsonConvert.SerializeObject(serializer);
+            return JsonConvert.SerializeObject(serializer, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         }
 
         private void HubSpotSimpleDatasource_OnEndpointProgressInfo(object sender, DatasourceEndpointProgressInfoEventArgs e)
