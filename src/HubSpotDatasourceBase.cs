@@ -76,8 +76,8 @@ namespace BravaLor.Datasources.HubSpot.RUS2015
                     return Endpoints.Select(e => e.Name).ToArray();
                 case HubSpotGetInfoResource.AuthorizationUrl:
                     HubSpotGetInfoAuthorizationUrl getInfo = JsonConvert.DeserializeObject<HubSpotGetInfoAuthorizationUrl>(JsonDatasourceGetInfoRequest);
-                    HubSpotApi t = new HubSpotApi("https://app.hubspot.com", "https://api.hubapi.com");
-                    return t.AuthorizationUrl();
+                    HubSpotApi hubSpotApi = new HubSpotApi("https://app.hubspot.com", "https://api.hubapi.com");
+                    return hubSpotApi.AuthorizationUrl();
                 default:
                     return "Unknown GetInfo request.";
             }

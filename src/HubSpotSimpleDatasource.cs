@@ -56,7 +56,7 @@ namespace BravaLor.Datasources.HubSpot.RUS2015
 
             // Only the refresh token is written back. The returned settings JSON drops
             // AuthorizationCode, so the next run authenticates with the refresh token.
-            HubSpotSimpleSettings serializer = new HubSpotSimpleSettings
+            HubSpotSimpleSettings returnedSettings = new HubSpotSimpleSettings
             {
                 RefreshToken = result.refresh_token
             };
@@ -65,7 +65,7 @@ namespace BravaLor.Datasources.HubSpot.RUS2015
             // one instance fires this handler more than once.
             base.OnEndpointProgressInfo += HubSpotSimpleDatasource_OnEndpointProgressInfo;
 
-            return JsonConvert.SerializeObject(serializer, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+            return JsonConvert.SerializeObject(returnedSettings, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         }
 
         private void HubSpotSimpleDatasource_OnEndpointProgressInfo(object sender, DatasourceEndpointProgressInfoEventArgs e)
