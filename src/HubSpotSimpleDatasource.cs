@@ -113,9 +113,7 @@ namespace BravaLor.Datasources.HubSpot.RUS2015
         protected override IEnumerable<object> DatasourceReadNextData(int Portion)
         {
 
-            // The non-short-circuit & has the same effect here, because both operands are plain
-            // bools.
-            while ((data.Count < Portion) & !endpointsDone)
+            while ((data.Count < Portion) && !endpointsDone)
             {
                 try
                 {
